@@ -406,10 +406,25 @@ namespace GeneXus.Data.NTier.ADO
 			command.Parameters.AddWithValue((string)((Object[])parms[parameter - 1])[0], value);
 		}
 
-		public void SetParameter(int parameter, long value) { set(parameter, value); }
-		public void SetParameter(int parameter, string value) { set(parameter, value); }
-		public void SetParameter(int parameter, short value) { set(parameter, value); }
-		public void SetParameterDatetime(int parameter, DateTime value) { set(parameter, value); }
+		public void SetParameter(int parameter, long value)
+		{
+			set(parameter, value);
+		}
+
+		public void SetParameter(int parameter, string value)
+		{
+			set(parameter, value);
+		}
+
+		public void SetParameter(int parameter, short value)
+		{
+			set(parameter, value);
+		}
+
+		public void SetParameterDatetime(int parameter, DateTime value)
+		{
+			set(parameter, value);
+		}
 	}
 
 	// Reads the current row by position (1-based); a NULL gives the type's empty value.
@@ -422,9 +437,24 @@ namespace GeneXus.Data.NTier.ADO
 			this.reader = reader;
 		}
 
-		public long getLong(int field) { return reader.IsDBNull(field - 1) ? 0 : reader.GetInt64(field - 1); }
-		public string getVarchar(int field) { return reader.IsDBNull(field - 1) ? "" : reader.GetString(field - 1); }
-		public short getShort(int field) { return reader.IsDBNull(field - 1) ? (short)0 : reader.GetInt16(field - 1); }
-		public DateTime getGXDateTime(int field) { return reader.IsDBNull(field - 1) ? DateTime.MinValue : reader.GetDateTime(field - 1); }
+		public long getLong(int field)
+		{
+			return reader.IsDBNull(field - 1) ? 0 : reader.GetInt64(field - 1);
+		}
+
+		public string getVarchar(int field)
+		{
+			return reader.IsDBNull(field - 1) ? "" : reader.GetString(field - 1);
+		}
+
+		public short getShort(int field)
+		{
+			return reader.IsDBNull(field - 1) ? (short)0 : reader.GetInt16(field - 1);
+		}
+
+		public DateTime getGXDateTime(int field)
+		{
+			return reader.IsDBNull(field - 1) ? DateTime.MinValue : reader.GetDateTime(field - 1);
+		}
 	}
 }
