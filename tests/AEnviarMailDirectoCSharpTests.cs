@@ -167,24 +167,43 @@ public class AEnviarMailDirectoCSharpTests : IDisposable
 		Assert.Equal(firstRow, row(first, 1));
 	}
 
+	// Another program's context, holding the data stores of its settings file.
+	static GxContext callersContext(string config)
+	{
+		GeneXus.Configuration.Config.ConfigFileName = config;
+		GxContext context = new GxContext();
+		DataStoreUtil.LoadDataStores(context);
+		return context;
+	}
+
+	// Calls the procedure in-process on the caller's context, through execute or executeSubmit.
+	void call(GxContext context, int smtpPort, long id, bool submit)
+	{
+		string from = "desde@example.com", to = "a@example.com", user = "usuario", pass = "secreto", host = "127.0.0.1", subject = "Asunto", body = "Cuerpo", file = attachment;
+		short port = (short)smtpPort;
+		bool ssl = false;
+		long empresa = 1, mailMensajeId = id;
+		aenviarmaildirectocsharp procedure = new aenviarmaildirectocsharp(context);
+		if (submit)
+		{
+			procedure.executeSubmit(ref from, ref to, ref user, ref pass, ref host, ref port, ref file, ref ssl, ref subject, ref body, ref empresa, ref mailMensajeId);
+		}
+		else
+		{
+			procedure.execute(ref from, ref to, ref user, ref pass, ref host, ref port, ref file, ref ssl, ref subject, ref body, ref empresa, ref mailMensajeId);
+		}
+	}
+
 	[Fact]
 	public void ExecuteRunsOnTheCallersContextAndLeavesItUsable()
 	{
 		string config = database("job5", 1, 2);
-		GeneXus.Configuration.Config.ConfigFileName = config;
-		GxContext context = new GxContext();
-		DataStoreUtil.LoadDataStores(context);
+		GxContext context = callersContext(config);
 		using SimpleSmtpServer server = smtpServer();
 
 		// The first call finds no server on its port; the second, on the same context, sends.
-		foreach (long id in new long[] { 1, 2 })
-		{
-			string from = "desde@example.com", to = "a@example.com", user = "usuario", pass = "secreto", host = "127.0.0.1", subject = "Asunto", body = "Cuerpo", file = attachment;
-			short port = (short)(id == 1 ? freePort() : server.Configuration.Port);
-			bool ssl = false;
-			long empresa = 1, mailMensajeId = id;
-			new aenviarmaildirectocsharp(context).execute(ref from, ref to, ref user, ref pass, ref host, ref port, ref file, ref ssl, ref subject, ref body, ref empresa, ref mailMensajeId);
-		}
+		call(context, freePort(), 1, false);
+		call(context, server.Configuration.Port, 2, false);
 
 		Assert.Equal(1L, row(config, 1)[1]);
 		Assert.Single(server.ReceivedEmail);
@@ -195,16 +214,10 @@ public class AEnviarMailDirectoCSharpTests : IDisposable
 	public void ExecuteSubmitReturnsAtOnceAndSendsInTheBackground()
 	{
 		string config = database("job6", 1);
-		GeneXus.Configuration.Config.ConfigFileName = config;
-		GxContext context = new GxContext();
-		DataStoreUtil.LoadDataStores(context);
+		GxContext context = callersContext(config);
 		using SimpleSmtpServer server = smtpServer();
-		string from = "desde@example.com", to = "a@example.com", user = "usuario", pass = "secreto", host = "127.0.0.1", subject = "Asunto", body = "Cuerpo", file = attachment;
-		short port = (short)server.Configuration.Port;
-		bool ssl = false;
-		long empresa = 1, mailMensajeId = 1;
 
-		new aenviarmaildirectocsharp(context).executeSubmit(ref from, ref to, ref user, ref pass, ref host, ref port, ref file, ref ssl, ref subject, ref body, ref empresa, ref mailMensajeId);
+		call(context, server.Configuration.Port, 1, true);
 
 		for (int wait = 0; wait < 300 && !1L.Equals(row(config, 1)[0]); wait++)
 		{
